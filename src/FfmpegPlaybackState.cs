@@ -1,0 +1,8 @@
+using System.Drawing.Imaging;
+
+namespace Vibe.VideoSorter;
+
+/// <summary>
+/// Ended and Failed are kept apart from Stopped, so each outcome stays distinguishable.
+/// </summary>
+enum FfmpegPlaybackState { Stopped, Playing, Paused, Ended, Failed }
