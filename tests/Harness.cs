@@ -43,6 +43,19 @@ namespace Vibe.VideoSorter.Tests
 
             return path;
         }
+
+        /// <summary>
+        /// Files with a clip's name but no picture: enough where nothing is played.
+        /// </summary>
+        public static string Touch(string folder, params string[] names)
+        {
+            foreach (string name in names)
+            {
+                File.WriteAllText(Path.Combine(folder, name), "not a video");
+            }
+
+            return folder;
+        }
     }
 
     /// <summary>
@@ -87,6 +100,36 @@ namespace Vibe.VideoSorter.Tests
         public static T Get<T>(object target, string name)
         {
             return (T)target.GetType().GetField(name, Members).GetValue(target);
+        }
+
+        public static void Set(object target, string name, object value)
+        {
+            target.GetType().GetField(name, Members).SetValue(target, value);
+        }
+
+        public static bool Key(MainForm form, Keys key)
+        {
+            return (bool)Call(form, "ProcessCmdKey", new Message(), key);
+        }
+
+        /// <summary>
+        /// Types a category's name and hotkey and presses "Добавить".
+        /// </summary>
+        public static void AddCategory(MainForm form, string name, string hotkey)
+        {
+            Get<TextBox>(form, "_categoryTextBox").Text = name;
+            Get<TextBox>(form, "_hotkeyTextBox").Text = hotkey;
+            Click(form, "AddCategoryButton_Click");
+        }
+
+        public static List<string> Clips(MainForm form)
+        {
+            return Get<List<string>>(form, "_videoFiles").Select(Path.GetFileName).ToList();
+        }
+
+        public static List<string> CategoryButtons(MainForm form)
+        {
+            return Get<Control>(form, "_categoryFlowPanel").Controls.Cast<Control>().Select(button => button.Text).ToList();
         }
 
         public static FfmpegVideoPlayer Player(MainForm form)

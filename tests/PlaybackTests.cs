@@ -86,5 +86,23 @@ namespace Vibe.VideoSorter.Tests
                 form.Close();
             }
         }
+
+        [Fact]
+        public void PlayAfterTheEndStartsAgainFromZero()
+        {
+            string clip = TestMedia.MakeClip(TestMedia.NewFolder(), "a.mp4", 1);
+
+            using (VideoSurfaceControl surface = new VideoSurfaceControl())
+            using (FfmpegVideoPlayer player = new FfmpegVideoPlayer(surface, TestMedia.ToolsDirectory))
+            {
+                player.Open(clip);
+                Ui.PumpUntil(() => player.State == FfmpegPlaybackState.Ended, "the end of the clip");
+                Assert.Equal(player.Duration, player.Position);
+
+                player.Play();
+                Assert.Equal(FfmpegPlaybackState.Playing, player.State);
+                Assert.True(player.Position < TimeSpan.FromSeconds(0.5));
+            }
+        }
     }
 }
