@@ -25,12 +25,12 @@ namespace Vibe.VideoSorter.Tests
             return path;
         }
 
-        public static string MakeClip(string folder, string name, double seconds = 2, bool sound = true)
+        public static string MakeClip(string folder, string name, double seconds = 2)
         {
             string path = Path.Combine(folder, name);
             string length = seconds.ToString(System.Globalization.CultureInfo.InvariantCulture);
             string arguments = "-loglevel error -y -f lavfi -i testsrc=duration=" + length + ":size=320x240:rate=25" +
-                (sound ? " -f lavfi -i sine=frequency=440:sample_rate=44100:duration=" + length : string.Empty) +
+                " -f lavfi -i sine=frequency=440:sample_rate=44100:duration=" + length +
                 " -pix_fmt yuv420p \"" + path + "\"";
             using (Process process = Process.Start(new ProcessStartInfo(Path.Combine(ToolsDirectory, "ffmpeg.exe"), arguments) { UseShellExecute = false }))
             {
