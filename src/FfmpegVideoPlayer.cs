@@ -1640,15 +1640,11 @@ namespace Vibe.VideoSorter
                     {
                         while (queued.Count >= MaxQueuedBuffers)
                         {
-                            WaveBuffer oldest = queued.Dequeue();
-                            try
-                            {
-                                await WaitForDoneAsync(oldest, token).ConfigureAwait(false);
-                            }
-                            finally
-                            {
-                                ReleaseBuffer(oldest);
-                            }
+                            // The oldest buffer leaves the queue only once the device is done
+                            // with it; on cancellation the finally below frees it after the reset.
+                            WaveBuffer oldest = queued.Peek();
+                            await WaitForDoneAsync(oldest, token).ConfigureAwait(false);
+                            ReleaseBuffer(queued.Dequeue());
                         }
 
                         int read = await pcmStream.ReadAsync(readBuffer, 0, readBuffer.Length, token).ConfigureAwait(false);
@@ -1663,15 +1659,9 @@ namespace Vibe.VideoSorter
 
                     while (queued.Count > 0 && !token.IsCancellationRequested && !_stopped)
                     {
-                        WaveBuffer oldest = queued.Dequeue();
-                        try
-                        {
-                            await WaitForDoneAsync(oldest, token).ConfigureAwait(false);
-                        }
-                        finally
-                        {
-                            ReleaseBuffer(oldest);
-                        }
+                        WaveBuffer oldest = queued.Peek();
+                        await WaitForDoneAsync(oldest, token).ConfigureAwait(false);
+                        ReleaseBuffer(queued.Dequeue());
                     }
                 }
                 finally
