@@ -1108,11 +1108,11 @@ namespace Vibe.VideoSorter
                     rate = 25.0;
                 }
 
-                TimeSpan timeSpan = duration > 0 && !double.IsNaN(duration) && !double.IsInfinity(duration) ?
+                TimeSpan mediaDuration = duration > 0 && !double.IsNaN(duration) && !double.IsInfinity(duration) ?
                     TimeSpan.FromSeconds(duration) :
                     TimeSpan.Zero;
 
-                return new MediaInfo(width, height, rate, timeSpan);
+                return new MediaInfo(width, height, rate, mediaDuration);
             }
         }
 

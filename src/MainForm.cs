@@ -1897,20 +1897,20 @@ namespace Vibe.VideoSorter
                 labelInfo.Location = new Point(26, 70);
                 labelInfo.Size = new Size(460, 48);
 
-                LinkLabel siteLink = new LinkLabel();
-                siteLink.Text = DonateUrl;
-                siteLink.Font = new Font("Segoe UI", 10.0F, FontStyle.Regular);
-                siteLink.LinkColor = Color.Green;
-                siteLink.ActiveLinkColor = Color.DarkGreen;
-                siteLink.VisitedLinkColor = Color.Green;
-                siteLink.Location = new Point(26, 125);
-                siteLink.Size = new Size(460, 24);
-                siteLink.LinkClicked += delegate { OpenUrl(DonateUrl); };
+                LinkLabel donateLink = new LinkLabel();
+                donateLink.Text = DonateUrl;
+                donateLink.Font = new Font("Segoe UI", 10.0F, FontStyle.Regular);
+                donateLink.LinkColor = Color.Green;
+                donateLink.ActiveLinkColor = Color.DarkGreen;
+                donateLink.VisitedLinkColor = Color.Green;
+                donateLink.Location = new Point(26, 125);
+                donateLink.Size = new Size(460, 24);
+                donateLink.LinkClicked += delegate { OpenUrl(DonateUrl); };
 
                 Button okButton = CreateDialogButton(dialog);
                 dialog.Controls.Add(labelMain);
                 dialog.Controls.Add(labelInfo);
-                dialog.Controls.Add(siteLink);
+                dialog.Controls.Add(donateLink);
                 dialog.Controls.Add(okButton);
                 dialog.AcceptButton = okButton;
                 dialog.CancelButton = okButton;
