@@ -328,8 +328,7 @@ namespace Vibe.VideoSorter
 
                 // The position is captured before the clock is reset, so pausing keeps the point
                 // reached.
-                TimeSpan currentPosition = GetPositionLocked();
-                _basePosition = currentPosition;
+                _basePosition = GetPositionLocked();
                 _playbackClock.Reset();
                 _state = FfmpegPlaybackState.Paused;
                 _generation++;
@@ -1647,8 +1646,7 @@ namespace Vibe.VideoSorter
                             break;
                         }
 
-                        WaveBuffer buffer = QueueBuffer(readBuffer, read);
-                        queued.Enqueue(buffer);
+                        queued.Enqueue(QueueBuffer(readBuffer, read));
                     }
 
                     while (queued.Count > 0 && !token.IsCancellationRequested && !_stopped)

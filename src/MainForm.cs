@@ -205,7 +205,7 @@ namespace Vibe.VideoSorter
             // the Shown handler, so inserting a row before it breaks both.
             _mainLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 52.0F));
             _mainLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100.0F));
-            _mainLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 80.0F));
+            _mainLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, DefaultCategoryRowHeight));
             _mainLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 58.0F));
             _mainLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 30.0F));
             this.Controls.Add(_mainLayout);
@@ -896,7 +896,7 @@ namespace Vibe.VideoSorter
                 {
                     // The bar runs from 0 to 1000. Example: a 90 s clip with the bar at 250 seeks
                     // to 22.5 s. The result is clamped to the clip's length.
-                    Int64 target = (Int64)(duration * ((Double)_seekBar.Value / (Double)_seekBar.Maximum));
+                    Int64 target = (Int64)(duration * ((Double)_seekBar.Value / _seekBar.Maximum));
                     // Cleared so that reaching the end again after a seek advances once more.
                     _handledEndedFile = null;
                     _player.Seek(TimeSpan.FromTicks(Clamp(target, 0, duration)));
@@ -950,7 +950,7 @@ namespace Vibe.VideoSorter
                 {
                     // Position as a fraction of the duration, scaled to 0..1000. Example: 30 s of
                     // 120 s sets the bar to 250.
-                    Double percent = Clamp((Double)position / (Double)duration, 0.0, 1.0);
+                    Double percent = Clamp((Double)position / duration, 0.0, 1.0);
                     _seekBar.Value = Clamp((Int32)Math.Round(percent * _seekBar.Maximum), _seekBar.Minimum, _seekBar.Maximum);
                 }
 
@@ -965,8 +965,7 @@ namespace Vibe.VideoSorter
                     _handlingPlaybackState = true;
                     try
                     {
-                        String reason = _player.LastError;
-                        if (HandleVideoLoadFailure(currentPath, reason))
+                        if (HandleVideoLoadFailure(currentPath, _player.LastError))
                         {
                             ShowCurrentVideo();
                         }
@@ -1371,7 +1370,7 @@ namespace Vibe.VideoSorter
                     foreach (XElement item in categoriesElement.Elements("Category"))
                     {
                         String name = ((String)item.Attribute("name") ?? String.Empty).Trim();
-                        Char hotkey = NormalizeHotkey(((String)item.Attribute("hotkey")));
+                        Char hotkey = NormalizeHotkey((String)item.Attribute("hotkey"));
                         String ignoredError;
                         // Each restored category is created exactly as if the user had added it.
                         // Missing folders are recreated, and duplicates or key clashes are skipped
